@@ -96,7 +96,7 @@ public sealed class UpdateService
     {
         using var response = await Http.GetAsync(ManifestUri, cancellationToken);
         response.EnsureSuccessStatusCode();
-        await using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         // System.Text.Json matches property names case-sensitively by default, so keys must be
         // spelled exactly as in UpdateManifest. Missing keys keep their empty defaults and fail
         // IsValid, and a literal null in the JSON yields null.
@@ -127,8 +127,8 @@ public sealed class UpdateService
         using (var response = await Http.GetAsync(downloadUri, cancellationToken))
         {
             response.EnsureSuccessStatusCode();
-            await using Stream remote = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await using FileStream local = File.Create(packagePath);
+            using Stream remote = await response.Content.ReadAsStreamAsync(cancellationToken);
+            using FileStream local = File.Create(packagePath);
             await remote.CopyToAsync(local, cancellationToken);
         }
 

@@ -979,3 +979,60 @@ WHERE Id=@id;", conn);
         return ParseDate(ReadFieldString(fields, fieldName));
     }
 }
+
+/// <summary>
+/// One product as it moves between the Productos table and the productos collection. LocalId is
+/// the Productos row id; CloudId is the Firestore document id.
+/// </summary>
+internal sealed class ProductSyncModel
+{
+    public int LocalId { get; set; }
+    public string CloudId { get; set; } = "";
+    public string NegocioId { get; set; } = "";
+    public string Codigo { get; set; } = "";
+    public string CodigoBarras { get; set; } = "";
+    public string Nombre { get; set; } = "";
+    public decimal Costo { get; set; }
+    public decimal Precio { get; set; }
+    public int Stock { get; set; }
+    public string ImagenUrl { get; set; } = "";
+    public bool Activo { get; set; } = true;
+    public DateTime UpdatedAtUtc { get; set; }
+    public string SyncStatus { get; set; } = "";
+    public bool HasCloudId => !string.IsNullOrWhiteSpace(CloudId);
+}
+
+/// <summary>
+/// Carries the outcome of one product sync call and what it did in each direction.
+/// </summary>
+internal sealed class ProductSyncResult
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = "";
+    public int CloudDownloaded { get; set; }
+    public int LocalInserted { get; set; }
+    public int LocalUpdated { get; set; }
+    public int Linked { get; set; }
+    public int CloudCreated { get; set; }
+    public int CloudUpdated { get; set; }
+    public int Skipped { get; set; }
+    public int Errors { get; set; }
+
+    public static ProductSyncResult Disabled(string message) => new() { Success = false, Message = message };
+
+    /// <summary>
+    /// Puts the message and the counters on separate lines for showing to the user.
+    /// </summary>
+    public string ToUserMessage()
+    {
+        return Message + Environment.NewLine +
+               "Descargados: " + CloudDownloaded + Environment.NewLine +
+               "Insertados local: " + LocalInserted + Environment.NewLine +
+               "Actualizados local: " + LocalUpdated + Environment.NewLine +
+               "Vinculados: " + Linked + Environment.NewLine +
+               "Creados en nube: " + CloudCreated + Environment.NewLine +
+               "Actualizados en nube: " + CloudUpdated + Environment.NewLine +
+               "Omitidos: " + Skipped + Environment.NewLine +
+               "Errores: " + Errors;
+    }
+}

@@ -628,15 +628,15 @@ namespace Meldaza
             {
                 con.Open();
 
-                string q = @"SELECT Rol FROM Usuarios 
-                               WHERE Usuario=@u AND Password=@p AND Activo=1 LIMIT 1";
+                string q = @"SELECT Rol, Password FROM Usuarios 
+                               WHERE Usuario=@u AND Activo=1 LIMIT 1";
 
                 using (var cmd = new SQLiteCommand(q, con))
                 {
                     cmd.Parameters.AddWithValue("@u", txtUser.Text);
-                    cmd.Parameters.AddWithValue("@p", txtPass.Text);
 
-                    object result = cmd.ExecuteScalar();
+                    using var reader = cmd.ExecuteReader();
+                    object result = reader.Read() && PasswordSecurity.VerifyPassword(txtPass.Text, reader["Password"].ToString()) ? reader["Rol"] : null;
 
                     if (result != null)
                     {

@@ -1,0 +1,8 @@
+namespace Meldaza;
+
+public class PrincipalForm : Form
+{
+    public PrincipalForm(string usuario, string rol)
+    {
+    }
+}
