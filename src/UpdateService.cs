@@ -1,5 +1,5 @@
 /*
- * Checks a fixed JSON manifest for a newer version. If the user agrees, it downloads the package
+ * Checks a JSON manifest (its address from the UpdateManifestUrl setting, else the built-in one) for a newer version. If the user agrees, it downloads the package
  * over HTTPS from an allowed host, verifies its SHA-256, and unpacks the installer if it came as a
  * zip. It then takes a pre-update backup through BackupManager, starts the installer and exits.
  * Every step runs under CheckForUpdatesAsync, whose catch receives any failure further down,
@@ -20,7 +20,7 @@ using System.Windows.Forms;
 
 public sealed class UpdateService
 {
-    private static readonly Uri ManifestUri = new("https://updates.example/updates/latest.json");
+    private static readonly Uri ManifestUri = new(Meldaza.FirebaseSettings.ReadSetting("UpdateManifestUrl", "POP_UPDATE_MANIFEST_URL", "https://updates.example/updates/latest.json"));
     /// <summary>
     /// The host must match one entry exactly, ignoring case; a subdomain not listed here is
     /// refused.

@@ -100,7 +100,7 @@ internal sealed class FirebaseSettings
     /// environment variable, then the default. A blank value at any stage falls through to the next
     /// source, and every returned value except the default is trimmed.
     /// </summary>
-    private static string ReadSetting(string appKey, string envKey, string defaultValue)
+    internal static string ReadSetting(string appKey, string envKey, string defaultValue)
     {
         var appSetting = ReadConfigurationManagerValue(appKey);
         if (!string.IsNullOrWhiteSpace(appSetting))

@@ -1,0 +1,62 @@
+/*
+ * Lists the local products and saves the rows added or edited in the grid through a data adapter
+ * whose commands take parameters. Database's triggers stamp UpdatedAt and SyncStatus.
+ */
+using System.Data;
+using System.Data.SQLite;
+
+namespace Meldaza;
+
+public class ProductosForm : Form
+{
+    private const string Consulta = "SELECT Id, Codigo, CodigoBarras, Nombre, Costo, Precio, Stock, Activo FROM Productos";
+
+    internal readonly DataTable Productos = new();
+
+    public ProductosForm()
+    {
+        PrincipalForm.AplicarEstilo(this, "Productos", new Size(900, 560));
+        Cargar();
+
+        var grid = PrincipalForm.CrearGrid();
+        grid.DataSource = Productos;
+        Controls.Add(grid);
+
+        var btnGuardar = PrincipalForm.CrearBoton("GUARDAR", Color.FromArgb(40, 190, 110));
+        btnGuardar.Dock = DockStyle.Bottom;
+        btnGuardar.Click += (s, e) =>
+        {
+            try
+            {
+                Guardar();
+                MessageBox.Show("Productos guardados.", "Productos", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("No se pudieron guardar los productos: " + ex.Message, "Productos", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        };
+        Controls.Add(btnGuardar);
+        Load += (s, e) => grid.Columns["Id"].ReadOnly = true;
+    }
+
+    internal void Guardar()
+    {
+        using (SQLiteConnection conn = Database.ObtenerConexion())
+        using (var adapter = new SQLiteDataAdapter(Consulta, conn))
+        using (var builder = new SQLiteCommandBuilder(adapter) { ConflictOption = ConflictOption.OverwriteChanges })
+        {
+            adapter.Update(Productos);
+        }
+
+        Cargar();
+    }
+
+    private void Cargar()
+    {
+        Productos.Clear();
+        using (SQLiteConnection conn = Database.ObtenerConexion())
+        using (var adapter = new SQLiteDataAdapter(Consulta, conn))
+            adapter.Fill(Productos);
+    }
+}
