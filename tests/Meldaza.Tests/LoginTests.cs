@@ -16,7 +16,7 @@ public class LoginTests
     }
 
     [Fact]
-    public void LoginLocalAceptaContrasenaConHashYRechazaIncorrectaEInactivo()
+    public void LoginLocalAceptaContrasenaConHashYRechazaIncorrectaEInactivo() => Ui.EnHilo(() =>
     {
         Nube.Ajustes(enabled: false);
         var (ok, mensajes) = Entrar("admin", "1234");
@@ -31,5 +31,5 @@ public class LoginTests
         var (inactivo, rechazo) = Entrar("inactivo", "1234");
         Assert.Equal(new[] { "Credenciales incorrectas" }, rechazo);
         Assert.NotEqual(DialogResult.OK, inactivo.DialogResult);
-    }
+    });
 }

@@ -29,6 +29,33 @@ public class Inicio
 /// </summary>
 internal static class Ui
 {
+    private static readonly System.Collections.Concurrent.BlockingCollection<(Action Accion, TaskCompletionSource<bool> Fin)> Trabajo = new();
+
+    static Ui()
+    {
+        var hilo = new Thread(() =>
+        {
+            foreach (var (accion, fin) in Trabajo.GetConsumingEnumerable())
+            {
+                try { accion(); fin.SetResult(true); }
+                catch (Exception ex) { fin.SetException(ex); }
+            }
+        }) { IsBackground = true };
+        hilo.SetApartmentState(ApartmentState.STA);
+        hilo.Start();
+    }
+
+    /// <summary>
+    /// Runs a test's forms on the one UI thread whose queue the WinForms synchronization context posts
+    /// to, so that the program's awaits come back to it.
+    /// </summary>
+    public static void EnHilo(Action accion)
+    {
+        var fin = new TaskCompletionSource<bool>();
+        Trabajo.Add((accion, fin));
+        fin.Task.GetAwaiter().GetResult();
+    }
+
     public static List<string> Mensajes(Action accion, DialogResult respuesta = DialogResult.OK, Func<List<string>, bool>? hasta = null)
     {
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
