@@ -18,6 +18,7 @@ public class Inicio
 {
     public Inicio()
     {
+        Ui.EnHilo(() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()));
         Environment.SetEnvironmentVariable("POP_FIREBASE_ENABLED", "false");
         Database.Inicializar();
     }
@@ -58,7 +59,6 @@ internal static class Ui
 
     public static List<string> Mensajes(Action accion, DialogResult respuesta = DialogResult.OK, Func<List<string>, bool>? hasta = null)
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var mensajes = new List<string>();
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (s, e) =>
