@@ -24,6 +24,8 @@ public class LoginTests
         Assert.Equal(DialogResult.OK, ok.DialogResult);
         Assert.Equal("admin", ok.UsuarioLogueado);
         Assert.Equal("admin", ok.Tag);
+        using (var principal = new PrincipalForm(ok.UsuarioLogueado, (string)ok.Tag))
+            Assert.Contains(principal.Controls[1].Controls.Cast<Control>(), c => c.Text == "Usuario: admin    Rol: admin");
 
         Assert.Equal(new[] { "Credenciales incorrectas" }, Entrar("admin", "9999").Mensajes);
 
