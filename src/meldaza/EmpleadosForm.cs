@@ -35,6 +35,7 @@ public class EmpleadosForm : Form
         var btnGuardar = PrincipalForm.CrearBoton("GUARDAR", Color.FromArgb(30, 58, 138));
         btnGuardar.Click += async (s, e) => await EjecutarAsync(() => servicio.UpdateEmployeeAsync(Celda("EmpleadoId"), txtNombre.Text, cboRol.Text));
         var btnActivo = PrincipalForm.CrearBoton("ACTIVAR / DESACTIVAR", Color.FromArgb(255, 140, 0));
+        btnActivo.Width = 230;
         btnActivo.Click += async (s, e) => await EjecutarAsync(() => servicio.SetEmployeeActiveAsync(Celda("EmpleadoId"), Celda("Activo") != "True"));
         var btnClave = PrincipalForm.CrearBoton("RECUPERAR CLAVE", Color.FromArgb(200, 50, 50));
         btnClave.Click += async (s, e) => await EjecutarAsync(() => servicio.SendPasswordResetAsync(Celda("Usuario")));

@@ -37,7 +37,7 @@ public class PrincipalForm : Form
         AgregarBoton("SUBIR PRODUCTOS LOCALES", Color.FromArgb(255, 140, 0), async () => Informar("Productos", (await new FirebaseProductSyncService(FirebaseSettings.Load()).UploadLocalProductsToFirestoreAsync()).ToUserMessage()));
         AgregarBoton("SINCRONIZAR VENTAS", Color.FromArgb(255, 140, 0), async () => Informar("Ventas", (await new FirebaseSalesSyncService(FirebaseSettings.Load()).SyncPendingSalesAsync()).ToUserMessage()));
         AgregarBoton("EMPLEADOS", Color.FromArgb(30, 58, 138), () => new EmpleadosForm().ShowDialog(this));
-        AgregarBoton("RESPALDOS", Color.FromArgb(30, 58, 138), () => new RespaldosForm().ShowDialog(this));
+        AgregarBoton("RESPALDOS", Color.FromArgb(30, 58, 138), () => new RespaldosForm().Show(this));
         AgregarBoton("BUSCAR ACTUALIZACIONES", Color.FromArgb(30, 58, 138), async () => await new UpdateService().CheckForUpdatesAsync(this, true));
         AgregarBoton("CONFIGURACION", Color.FromArgb(30, 58, 138), () => new ConfiguracionForm().ShowDialog(this));
         AgregarBoton("BORRAR HISTORIAL", Color.FromArgb(200, 50, 50), BorrarHistorial);

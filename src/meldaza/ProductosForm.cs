@@ -29,6 +29,8 @@ public class ProductosForm : Form
             try
             {
                 Guardar();
+                grid.DataSource = null;
+                grid.DataSource = Productos;
                 MessageBox.Show("Productos guardados.", "Productos", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)

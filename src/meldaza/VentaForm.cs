@@ -40,8 +40,8 @@ public class VentaForm : Form
         var btnAgregar = PrincipalForm.CrearBoton("AGREGAR", Color.FromArgb(30, 58, 138));
         btnAgregar.Click += (s, e) =>
         {
-            if (cboProducto.SelectedValue != null)
-                AgregarLinea(Convert.ToInt32(cboProducto.SelectedValue), (int)nudCantidad.Value);
+            if (cboProducto.SelectedValue != null && int.TryParse(nudCantidad.Text, out int cantidad) && cantidad > 0)
+                AgregarLinea(Convert.ToInt32(cboProducto.SelectedValue), cantidad);
         };
 
         var btnCobrar = PrincipalForm.CrearBoton("COBRAR", Color.FromArgb(40, 190, 110));
@@ -49,7 +49,7 @@ public class VentaForm : Form
 
         var arriba = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 52, Padding = new Padding(10) };
         arriba.Controls.AddRange(new Control[] { new Label { Text = "Producto", AutoSize = true }, cboProducto, new Label { Text = "Cantidad", AutoSize = true }, nudCantidad, btnAgregar });
-        var abajo = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(10) };
+        var abajo = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 104, Padding = new Padding(10) };
         abajo.Controls.AddRange(new Control[] { lblTotal, new Label { Text = "Metodo", AutoSize = true }, cboMetodo, new Label { Text = "Efectivo", AutoSize = true }, txtEfectivo, new Label { Text = "Cliente", AutoSize = true }, txtCliente, btnCobrar });
 
         var grid = PrincipalForm.CrearGrid();
