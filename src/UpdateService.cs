@@ -1,5 +1,6 @@
 /*
- * Checks a JSON manifest (its address from the UpdateManifestUrl setting, else the built-in one) for a newer version. If the user agrees, it downloads the package
+ * Checks a JSON manifest (its address from the UpdateManifestUrl setting, else the built-in one)
+ * for a newer version. If the user agrees, it downloads the package
  * over HTTPS from an allowed host, verifies its SHA-256, and unpacks the installer if it came as a
  * zip. It then takes a pre-update backup through BackupManager, starts the installer and exits.
  * Every step runs under CheckForUpdatesAsync, whose catch receives any failure further down,
