@@ -45,6 +45,31 @@ public class CajaVentaTests
     }
 
     [Fact]
+    public void CobrarMuestraLaVentaYConSesionEnLaNubeSubeElStock()
+    {
+        string negocio = Nube.Dueno();
+        int a = Producto("V-N", 100, 10);
+        var mensajes = new List<string>();
+        int lineas = -1;
+        Ui.EnHilo(() =>
+        {
+            var venta = new VentaForm();
+            venta.AgregarLinea(a, 3);
+            Ui.Campo<TextBox>(venta, "txtEfectivo").Text = "500";
+            Task? cobro = null;
+            mensajes = Ui.Mensajes(() => cobro = (Task)venta.GetType().GetMethod("CobrarAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(venta, null), hasta: m => cobro!.IsCompleted);
+            lineas = venta.Lineas.Rows.Count;
+        });
+
+        Assert.Equal("VENTA COMPLETADA | Total: RD$ 300.00 | Metodo: Efectivo | Efectivo recibido: RD$ 500.00 | Cambio: RD$ 200.00", Assert.Single(mensajes));
+        Assert.Equal(0, lineas);
+        Assert.Equal(7, Db.Escalar($"SELECT Stock FROM Productos WHERE Id={a}"));
+        var campos = Nube.Leer("productos/" + Db.Texto($"SELECT CloudId FROM Productos WHERE Id={a}"));
+        Assert.Equal(("7", negocio), (campos.GetProperty("stock").GetProperty("integerValue").GetString(), campos.GetProperty("negocio_id").GetProperty("stringValue").GetString()));
+        CloudSession.Clear();
+    }
+
+    [Fact]
     public void VentaRechazadaNoEscribeNada()
     {
         int a = Producto("V-C", 100, 10);

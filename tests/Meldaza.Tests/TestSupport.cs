@@ -66,6 +66,11 @@ internal static class Ui
             foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
             {
                 var texto = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (form.Visible && form is meldaza.FrmVentaExitosa)
+                {
+                    mensajes.Add(string.Join(" | ", form.Controls[0].Controls.OfType<Label>().Select(l => l.Text)));
+                    form.Close();
+                }
                 if (texto == null || !form.Visible) continue;
                 mensajes.Add((string)texto.GetValue(form));
                 form.DialogResult = respuesta;
@@ -97,6 +102,14 @@ internal static class Db
         conn.Open();
         using var cmd = new SQLiteCommand(sql, conn);
         return Convert.ToInt64(cmd.ExecuteScalar());
+    }
+
+    public static string Texto(string sql)
+    {
+        using var conn = Database.ObtenerConexion();
+        conn.Open();
+        using var cmd = new SQLiteCommand(sql, conn);
+        return Convert.ToString(cmd.ExecuteScalar());
     }
 
     public static void Ejecutar(string sql)
