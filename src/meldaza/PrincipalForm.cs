@@ -87,12 +87,9 @@ public class PrincipalForm : Form
 
     private void MovimientoCaja()
     {
-        var caja = ObtenerCajaAbierta();
+        var caja = CajaAbiertaOAviso();
         if (caja == null)
-        {
-            MessageBox.Show("No hay una caja abierta.", "Caja", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
-        }
 
         using var movimiento = new MovimientoCajaForm((int)caja.Value.Id, usuario);
         if (movimiento.ShowDialog(this) == DialogResult.OK)
@@ -101,12 +98,9 @@ public class PrincipalForm : Form
 
     private void CerrarCaja()
     {
-        var caja = ObtenerCajaAbierta();
+        var caja = CajaAbiertaOAviso();
         if (caja == null)
-        {
-            MessageBox.Show("No hay una caja abierta.", "Caja", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
-        }
 
         var c = CalcularCierre(caja.Value.Id);
         using var cierre = new CierreCajaForm(usuario, c.MontoInicial, c.Ventas, c.Efectivo, c.TarjetaTransferencia, c.Credito, c.Entradas, c.Salidas, c.Total);
@@ -115,6 +109,14 @@ public class PrincipalForm : Form
 
         CerrarCaja(caja.Value.Id, c);
         MessageBox.Show("Caja cerrada.", "Caja", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private static (long Id, string FechaApertura)? CajaAbiertaOAviso()
+    {
+        var caja = ObtenerCajaAbierta();
+        if (caja == null)
+            MessageBox.Show("No hay una caja abierta.", "Caja", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        return caja;
     }
 
     /// <summary>

@@ -96,20 +96,16 @@ internal static class Ui
 
 internal static class Db
 {
-    public static long Escalar(string sql)
-    {
-        using var conn = Database.ObtenerConexion();
-        conn.Open();
-        using var cmd = new SQLiteCommand(sql, conn);
-        return Convert.ToInt64(cmd.ExecuteScalar());
-    }
+    public static long Escalar(string sql) => Convert.ToInt64(Valor(sql));
 
-    public static string Texto(string sql)
+    public static string Texto(string sql) => Convert.ToString(Valor(sql));
+
+    private static object Valor(string sql)
     {
         using var conn = Database.ObtenerConexion();
         conn.Open();
         using var cmd = new SQLiteCommand(sql, conn);
-        return Convert.ToString(cmd.ExecuteScalar());
+        return cmd.ExecuteScalar();
     }
 
     public static void Ejecutar(string sql)
