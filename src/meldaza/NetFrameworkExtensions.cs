@@ -15,7 +15,6 @@ internal static class NetFrameworkExtensions
     {
         public string PlaceholderText
         {
-            get => textBox.Controls["placeholder"]?.Text ?? "";
             set
             {
                 var label = textBox.Controls["placeholder"] as Label;

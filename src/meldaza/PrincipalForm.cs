@@ -91,7 +91,7 @@ public class PrincipalForm : Form
         if (caja == null)
             return;
 
-        using var movimiento = new MovimientoCajaForm((int)caja.Value.Id, usuario);
+        using var movimiento = new MovimientoCajaForm((int)caja.Value, usuario);
         if (movimiento.ShowDialog(this) == DialogResult.OK)
             MessageBox.Show("Movimiento registrado.", "Caja", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
@@ -102,16 +102,16 @@ public class PrincipalForm : Form
         if (caja == null)
             return;
 
-        var c = CalcularCierre(caja.Value.Id);
+        var c = CalcularCierre(caja.Value);
         using var cierre = new CierreCajaForm(usuario, c.MontoInicial, c.Ventas, c.Efectivo, c.TarjetaTransferencia, c.Credito, c.Entradas, c.Salidas, c.Total);
         if (cierre.ShowDialog(this) != DialogResult.OK)
             return;
 
-        CerrarCaja(caja.Value.Id, c);
+        CerrarCaja(caja.Value, c);
         MessageBox.Show("Caja cerrada.", "Caja", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    private static (long Id, string FechaApertura)? CajaAbiertaOAviso()
+    private static long? CajaAbiertaOAviso()
     {
         var caja = ObtenerCajaAbierta();
         if (caja == null)
@@ -122,14 +122,13 @@ public class PrincipalForm : Form
     /// <summary>
     /// The register still open (Estado 'ABIERTA'), or null when there is none.
     /// </summary>
-    internal static (long Id, string FechaApertura)? ObtenerCajaAbierta()
+    internal static long? ObtenerCajaAbierta()
     {
         using (SQLiteConnection conn = Database.ObtenerConexion())
         {
             conn.Open();
-            using var cmd = new SQLiteCommand("SELECT Id, FechaApertura FROM Caja WHERE Estado='ABIERTA' ORDER BY Id DESC LIMIT 1", conn);
-            using var r = cmd.ExecuteReader();
-            return r.Read() ? (Convert.ToInt64(r["Id"]), r["FechaApertura"].ToString() ?? "") : null;
+            using var cmd = new SQLiteCommand("SELECT Id FROM Caja WHERE Estado='ABIERTA' ORDER BY Id DESC LIMIT 1", conn);
+            return cmd.ExecuteScalar() is long id ? id : null;
         }
     }
 
@@ -227,6 +226,7 @@ WHERE c.Id=@id", conn);
             GridColor = Color.FromArgb(30, 58, 138),
             BorderStyle = BorderStyle.None,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
+            AllowUserToAddRows = false,
             EnableHeadersVisualStyles = false
         };
         grid.DefaultCellStyle.BackColor = Color.FromArgb(20, 25, 45);

@@ -1,6 +1,7 @@
 /*
- * Lists the local products and saves the rows added or edited in the grid through a data adapter
- * whose commands take parameters. Database's triggers stamp UpdatedAt and SyncStatus.
+ * Lists the local products, adds a blank row to type a new one into (NUEVO), and saves the rows
+ * added or edited in the grid through a data adapter whose commands take parameters.
+ * Database's triggers stamp UpdatedAt and SyncStatus.
  */
 using System.Data;
 using System.Data.SQLite;
@@ -12,13 +13,13 @@ public class ProductosForm : Form
     private const string Consulta = "SELECT Id, Codigo, CodigoBarras, Nombre, Costo, Precio, Stock, Activo FROM Productos";
 
     internal readonly DataTable Productos = new();
+    private readonly DataGridView grid = PrincipalForm.CrearGrid();
 
     public ProductosForm()
     {
         PrincipalForm.AplicarEstilo(this, "Productos", new Size(900, 560));
         Cargar();
 
-        var grid = PrincipalForm.CrearGrid();
         grid.DataSource = Productos;
         Controls.Add(grid);
 
@@ -39,7 +40,19 @@ public class ProductosForm : Form
             }
         };
         Controls.Add(btnGuardar);
+
+        var btnNuevo = PrincipalForm.CrearBoton("NUEVO", Color.FromArgb(30, 58, 138));
+        btnNuevo.Dock = DockStyle.Bottom;
+        btnNuevo.Click += (s, e) => Nuevo();
+        Controls.Add(btnNuevo);
         Load += (s, e) => grid.Columns["Id"].ReadOnly = true;
+    }
+
+    internal void Nuevo()
+    {
+        DataRow fila = Productos.NewRow();
+        Productos.Rows.Add(fila);
+        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => ((DataRowView)r.DataBoundItem).Row == fila).Cells["Codigo"];
     }
 
     internal void Guardar()

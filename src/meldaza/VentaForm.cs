@@ -54,7 +54,6 @@ public class VentaForm : Form
 
         var grid = PrincipalForm.CrearGrid();
         grid.DataSource = Lineas;
-        grid.AllowUserToAddRows = false;
         Controls.Add(grid);
         Controls.Add(arriba);
         Controls.Add(abajo);
@@ -75,7 +74,7 @@ public class VentaForm : Form
     private async Task CobrarAsync()
     {
         string metodo = cboMetodo.Text;
-        string error = RegistrarVenta(metodo, txtEfectivo.Text, txtCliente.Text, out _, out decimal efectivo);
+        string error = RegistrarVenta(metodo, txtEfectivo.Text, txtCliente.Text, out decimal efectivo);
         if (error.Length > 0)
         {
             MessageBox.Show(error, "Venta", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -107,9 +106,8 @@ public class VentaForm : Form
     /// Returns the reason a sale is refused, before anything is written, or "" once the sale is
     /// committed.
     /// </summary>
-    internal string RegistrarVenta(string metodo, string efectivoTexto, string cliente, out long ventaId, out decimal efectivo)
+    internal string RegistrarVenta(string metodo, string efectivoTexto, string cliente, out decimal efectivo)
     {
-        ventaId = 0;
         efectivo = 0;
         decimal total = Total;
         if (Lineas.Rows.Count == 0)
@@ -123,6 +121,7 @@ public class VentaForm : Form
         {
             conn.Open();
             using SQLiteTransaction transaction = conn.BeginTransaction();
+            long ventaId;
             using (var cmd = new SQLiteCommand("INSERT INTO Ventas (Fecha, Total, TipoPago, Cliente) VALUES (@f, @t, @m, @c); SELECT last_insert_rowid();", conn, transaction))
             {
                 cmd.Parameters.AddWithValue("@f", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));

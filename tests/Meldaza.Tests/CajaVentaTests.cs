@@ -8,8 +8,8 @@ public class CajaVentaTests
 {
     private static int Producto(string codigo, decimal precio, int stock)
     {
-        Db.Ejecutar($"DELETE FROM Productos WHERE Codigo='{codigo}'; INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('{codigo}', 'Producto {codigo}', {precio}, {stock})");
-        return (int)Db.Escalar($"SELECT Id FROM Productos WHERE Codigo='{codigo}'");
+        Db.Ejecutar("DELETE FROM Productos WHERE Codigo=@0; INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES (@0, @1, @2, @3)", codigo, "Producto " + codigo, precio, stock);
+        return (int)Db.Escalar("SELECT Id FROM Productos WHERE Codigo=@0", codigo);
     }
 
     internal static string Vender(string metodo, string efectivo, string cliente, params (int Id, int Cantidad)[] lineas)
@@ -20,52 +20,40 @@ public class CajaVentaTests
             var venta = new VentaForm();
             foreach (var (id, cantidad) in lineas)
                 venta.AgregarLinea(id, cantidad);
-            error = venta.RegistrarVenta(metodo, efectivo, cliente, out _, out _);
+            error = venta.RegistrarVenta(metodo, efectivo, cliente, out _);
         });
         return error;
     }
 
     [Fact]
-    public void VentaGuardaLineasDescuentaStockYEncolaSincronizacion()
-    {
-        Nube.Dueno();
-        int a = Producto("V-A", 100, 10), b = Producto("V-B", 25.5m, 5);
-        long ventas = Db.Escalar("SELECT COUNT(*) FROM Ventas");
-
-        Assert.Equal("", Vender("EFECTIVO", "500", "", (a, 2), (b, 3)));
-
-        long id = Db.Escalar("SELECT MAX(Id) FROM Ventas");
-        Assert.Equal(ventas + 1, Db.Escalar("SELECT COUNT(*) FROM Ventas"));
-        Assert.Equal(27650, Db.Escalar($"SELECT CAST(Total*100 AS INTEGER) FROM Ventas WHERE Id={id} AND TipoPago='EFECTIVO' AND SyncStatus='pending'"));
-        Assert.Equal(2, Db.Escalar($"SELECT COUNT(*) FROM DetalleVentas WHERE VentaId={id}"));
-        Assert.Equal(8, Db.Escalar($"SELECT Stock FROM Productos WHERE Id={a}"));
-        Assert.Equal(2, Db.Escalar($"SELECT Stock FROM Productos WHERE Id={b}"));
-        Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM SyncQueue WHERE EntityType='venta' AND EntityId={id} AND SyncStatus='pending'"));
-        CloudSession.Clear();
-    }
-
-    [Fact]
-    public void CobrarMuestraLaVentaYConSesionEnLaNubeSubeElStock()
+    public void CobrarGuardaLineasDescuentaStockEncolaLaVentaYConSesionEnLaNubeSubeElStock()
     {
         string negocio = Nube.Dueno();
-        int a = Producto("V-N", 100, 10);
+        int a = Producto("V-A", 100, 10), b = Producto("V-B", 25.5m, 5);
+        long ventas = Db.Escalar("SELECT COUNT(*) FROM Ventas");
         var mensajes = new List<string>();
         int lineas = -1;
         Ui.EnHilo(() =>
         {
             var venta = new VentaForm();
-            venta.AgregarLinea(a, 3);
+            venta.AgregarLinea(a, 2);
+            venta.AgregarLinea(b, 3);
             Ui.Campo<TextBox>(venta, "txtEfectivo").Text = "500";
             Task? cobro = null;
-            mensajes = Ui.Mensajes(() => cobro = (Task)venta.GetType().GetMethod("CobrarAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(venta, null), hasta: m => cobro!.IsCompleted);
+            mensajes = Ui.Mensajes(() => cobro = (Task)Ui.Invocar(venta, "CobrarAsync"), hasta: m => cobro!.IsCompleted);
             lineas = venta.Lineas.Rows.Count;
         });
 
-        Assert.Equal("VENTA COMPLETADA | Total: RD$ 300.00 | Metodo: Efectivo | Efectivo recibido: RD$ 500.00 | Cambio: RD$ 200.00", Assert.Single(mensajes));
+        Assert.Equal("VENTA COMPLETADA | Total: RD$ 276.50 | Metodo: Efectivo | Efectivo recibido: RD$ 500.00 | Cambio: RD$ 223.50", Assert.Single(mensajes));
         Assert.Equal(0, lineas);
-        Assert.Equal(7, Db.Escalar($"SELECT Stock FROM Productos WHERE Id={a}"));
-        var campos = Nube.Leer("productos/" + Db.Texto($"SELECT CloudId FROM Productos WHERE Id={a}"));
-        Assert.Equal(("7", negocio), (campos.GetProperty("stock").GetProperty("integerValue").GetString(), campos.GetProperty("negocio_id").GetProperty("stringValue").GetString()));
+        long id = Db.Escalar("SELECT MAX(Id) FROM Ventas");
+        Assert.Equal(ventas + 1, Db.Escalar("SELECT COUNT(*) FROM Ventas"));
+        Assert.Equal(27650, Db.Escalar("SELECT CAST(Total*100 AS INTEGER) FROM Ventas WHERE Id=@0 AND TipoPago='EFECTIVO' AND SyncStatus='pending'", id));
+        Assert.Equal(2, Db.Escalar("SELECT COUNT(*) FROM DetalleVentas WHERE VentaId=@0", id));
+        Assert.Equal((8, 2), (Db.Escalar("SELECT Stock FROM Productos WHERE Id=@0", a), Db.Escalar("SELECT Stock FROM Productos WHERE Id=@0", b)));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM SyncQueue WHERE EntityType='venta' AND EntityId=@0 AND SyncStatus='pending'", id));
+        var campos = Nube.Leer("productos/" + Db.Texto("SELECT CloudId FROM Productos WHERE Id=@0", a));
+        Assert.Equal(("8", negocio), (campos.GetProperty("stock").GetProperty("integerValue").GetString(), campos.GetProperty("negocio_id").GetProperty("stringValue").GetString()));
         CloudSession.Clear();
     }
 
@@ -81,17 +69,17 @@ public class CajaVentaTests
         Assert.Equal("Indique el cliente para la venta a credito.", Vender("CREDITO", "", " ", (a, 1)));
 
         Assert.Equal(ventas, Db.Escalar("SELECT COUNT(*) FROM Ventas"));
-        Assert.Equal(10, Db.Escalar($"SELECT Stock FROM Productos WHERE Id={a}"));
+        Assert.Equal(10, Db.Escalar("SELECT Stock FROM Productos WHERE Id=@0", a));
     }
 
     [Fact]
     public void CierreDeCajaSumaVentasPorMetodoYMovimientosDeEfectivo()
     {
-        Db.Ejecutar("DELETE FROM MovimientosCaja; UPDATE Caja SET Estado='CERRADA'");
+        Db.Ejecutar("DELETE FROM MovimientosCaja");
         Database.BorrarHistorial();
         int a = Producto("C-A", 100, 50);
         PrincipalForm.AbrirCaja("admin", 1000);
-        long caja = PrincipalForm.ObtenerCajaAbierta()!.Value.Id;
+        long caja = PrincipalForm.ObtenerCajaAbierta()!.Value;
 
         Assert.Equal("", Vender("EFECTIVO", "400", "", (a, 3)));
         Assert.Equal("", Vender("TARJETA", "", "", (a, 1)));
@@ -106,7 +94,7 @@ public class CajaVentaTests
 
         PrincipalForm.CerrarCaja(caja, cierre);
         Assert.Null(PrincipalForm.ObtenerCajaAbierta());
-        Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM Caja WHERE Id={caja} AND Estado='CERRADA' AND FechaCierre IS NOT NULL AND Ventas=700 AND Entradas=80 AND Salidas=200 AND MontoFinal=1130"));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Caja WHERE Id=@0 AND Estado='CERRADA' AND FechaCierre IS NOT NULL AND Ventas=700 AND Entradas=80 AND Salidas=200 AND MontoFinal=1130", caja));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Ventas WHERE TipoPago='CREDITO' AND Cliente='Juan Perez'"));
     }
 
@@ -115,13 +103,16 @@ public class CajaVentaTests
     {
         Db.Ejecutar("DELETE FROM Productos WHERE Codigo LIKE 'P-%'");
         var form = new ProductosForm();
-        DataRow nuevo = form.Productos.NewRow();
+        form.Show();
+        form.Nuevo();
+        DataRow nuevo = ((DataRowView)Ui.Campo<DataGridView>(form, "grid").CurrentRow.DataBoundItem).Row;
+        Assert.Equal(DataRowState.Added, nuevo.RowState);
         nuevo["Codigo"] = "P-1";
         nuevo["Nombre"] = "Pan";
         nuevo["Precio"] = 20;
         nuevo["Stock"] = 7;
-        form.Productos.Rows.Add(nuevo);
         form.Guardar();
+        form.Close();
 
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='P-1' AND Nombre='Pan' AND Stock=7 AND Activo=1 AND SyncStatus='pending' AND UpdatedAt IS NOT NULL"));
         Db.Ejecutar("UPDATE Productos SET SyncStatus='synced', UpdatedAt='2020-01-01T00:00:00.000Z' WHERE Codigo='P-1'");

@@ -9,7 +9,7 @@ public class InicioTests
     public void PrimerInicioCreaTablasDatosBaseYContrasenasConHash()
     {
         foreach (string tabla in new[] { "Productos", "Ventas", "DetalleVentas", "Usuarios", "Configuracion", "Caja", "MovimientosCaja", "SyncQueue" })
-            Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='{tabla}'"));
+            Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=@0", tabla));
         Assert.Equal(2, Db.Escalar("SELECT COUNT(*) FROM sqlite_master WHERE type='trigger' AND name LIKE 'Productos_Sync_%'"));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Configuracion"));
         Assert.Equal(2, Db.Escalar("SELECT COUNT(*) FROM Usuarios WHERE Usuario IN ('admin','empleado') AND Password LIKE '$2%'"));

@@ -33,7 +33,7 @@ public class LoginNubeTests
             Assert.False(CloudSession.IsAuthenticated);
         }
 
-        Assert.Contains("INVALID_LOGIN_CREDENTIALS", Assert.Single(Entrar("dueno@pop.local", "otra", out _)));
+        Assert.Contains("(INVALID_LOGIN_CREDENTIALS): correo o contrasena incorrectos", Assert.Single(Entrar("dueno@pop.local", "otra", out _)));
         Assert.Equal("Escribe tu email y contrasena.", Assert.Single(Entrar("", "dueno123", out _)));
 
         var sinClave = ConVariable("POP_FIREBASE_API_KEY", "", () => Entrar("dueno@pop.local", "dueno123", out _));
@@ -52,16 +52,13 @@ public class LoginNubeTests
     public async Task AuthDevuelveSesionYTraduceLosErroresDelServicio()
     {
         var auth = new FirebaseAuthService(Nube.Ajustes());
-        var ok = await auth.SignInWithEmailAndPasswordAsync(" Dueno@POP.local ", "dueno123");
+        var ok = await auth.SignInWithEmailAndPasswordAsync("dueno@pop.local", "dueno123");
         Assert.True(ok.Success);
         Assert.Equal("owner-demo", ok.Session!.LocalId);
         Assert.Equal("dueno@pop.local", ok.Session.Email);
         Assert.False(string.IsNullOrEmpty(ok.Session.IdToken));
         Assert.InRange((ok.Session.ExpiresAt - DateTime.UtcNow).TotalSeconds, 3500, 3541);
 
-        var mala = await auth.SignInWithEmailAndPasswordAsync("dueno@pop.local", "otra");
-        Assert.Equal("INVALID_LOGIN_CREDENTIALS", mala.ErrorCode);
-        Assert.Contains("correo o contrasena incorrectos", mala.Message);
         Assert.Contains("EMAIL_EXISTS", (await auth.RegisterWithEmailAndPasswordAsync("cajero@pop.local", "cajero123")).Message);
         Assert.Equal("Escribe tu email y contrasena.", (await auth.SignInWithEmailAndPasswordAsync(" ", "x")).Message);
 

@@ -29,7 +29,7 @@ public class LoginTests
 
         Assert.Equal(new[] { "Credenciales incorrectas" }, Entrar("admin", "9999").Mensajes);
 
-        Db.Ejecutar($"DELETE FROM Usuarios WHERE Usuario='inactivo'; INSERT INTO Usuarios (Nombre, Usuario, Password, Rol, Activo) VALUES ('Inactivo', 'inactivo', '{PasswordSecurity.HashPassword("1234")}', 'admin', 0)");
+        Db.Ejecutar("DELETE FROM Usuarios WHERE Usuario='inactivo'; INSERT INTO Usuarios (Nombre, Usuario, Password, Rol, Activo) VALUES ('Inactivo', 'inactivo', @0, 'admin', 0)", PasswordSecurity.HashPassword("1234"));
         var (inactivo, rechazo) = Entrar("inactivo", "1234");
         Assert.Equal(new[] { "Credenciales incorrectas" }, rechazo);
         Assert.NotEqual(DialogResult.OK, inactivo.DialogResult);

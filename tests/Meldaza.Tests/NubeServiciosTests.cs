@@ -33,19 +33,19 @@ public class NubeServiciosTests
         Nube.Escribir(session, "productos/c-inactivo-" + negocio, Producto(negocio, "S-INACT", 10, false, "2026-01-01T00:00:00.000Z"));
         Nube.Escribir(session, "productos/c-vincular-" + negocio, Producto(negocio, "S-VINC", 30, true, "2026-01-01T00:00:00.000Z"));
         Nube.Escribir(session, "productos/" + local, Producto(negocio, "S-LOCAL", 40, true, "2025-01-01T00:00:00.000Z"));
-        Db.Ejecutar($@"DELETE FROM Productos;
+        Db.Ejecutar(@"DELETE FROM Productos;
 INSERT INTO Productos (Codigo, Nombre, Precio, Stock, UpdatedAt) VALUES (' s-vinc ', 'Local vinc', 31, 1, '2025-01-01T00:00:00.000Z');
-INSERT INTO Productos (Codigo, Nombre, Precio, Stock, UpdatedAt, CloudId) VALUES ('S-LOCAL', 'Local gana', 45, 2, '2026-06-01T00:00:00.000Z', '{local}');
-INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SOLO', 'Solo local', 50, 3);");
+INSERT INTO Productos (Codigo, Nombre, Precio, Stock, UpdatedAt, CloudId) VALUES ('S-LOCAL', 'Local gana', 45, 2, '2026-06-01T00:00:00.000Z', @0);
+INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SOLO', 'Solo local', 50, 3);", local);
         var servicio = new FirebaseProductSyncService(Nube.Ajustes());
 
         var r = await servicio.SynchronizeAsync();
 
         Assert.True(r.Success, r.Message);
         Assert.Equal((4, 1, 1, 1, 1, 1, 1, 0), (r.CloudDownloaded, r.LocalInserted, r.LocalUpdated, r.Linked, r.CloudCreated, r.CloudUpdated, r.Skipped, r.Errors));
-        Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM Productos WHERE Codigo='S-NUEVO' AND CloudId='{nuevo}' AND Precio=10 AND SyncStatus='synced'"));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-NUEVO' AND CloudId=@0 AND Precio=10 AND SyncStatus='synced'", nuevo));
         Assert.Equal(0, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-INACT'"));
-        Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM Productos WHERE Codigo='S-VINC' AND Precio=30 AND CloudId='c-vincular-{negocio}'"));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-VINC' AND Precio=30 AND CloudId=@0", "c-vincular-" + negocio));
         Assert.Equal("45", Texto(Nube.Leer("productos/" + local), "precio"));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-SOLO' AND LENGTH(CloudId) > 0"));
 
@@ -58,7 +58,7 @@ INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SOLO', 'Solo lo
         Assert.True((await servicio.UpdateStockInFirestoreAsync(id, 2)).Success);
         var campos = Nube.Leer("productos/" + nuevo);
         Assert.Equal(("2", "Nube S-NUEVO", "10"), (Texto(campos, "stock"), Texto(campos, "nombre"), Texto(campos, "precio")));
-        Assert.Equal(5, Db.Escalar($"SELECT Stock FROM Productos WHERE Id={id}"));
+        Assert.Equal(5, Db.Escalar("SELECT Stock FROM Productos WHERE Id=@0", id));
         CloudSession.Clear();
     }
 
@@ -79,9 +79,9 @@ INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SOLO', 'Solo lo
         var campos = Nube.Leer($"ventas/{negocio}_venta_{ventaId}");
         Assert.Equal(("25", "TARJETA", negocio), (Texto(campos, "total"), Texto(campos, "metodo_pago"), Texto(campos, "negocio_id")));
         Assert.Single(campos.GetProperty("productos").GetProperty("arrayValue").GetProperty("values").EnumerateArray());
-        Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM Ventas WHERE Id={ventaId} AND SyncStatus='synced' AND CloudId='{negocio}_venta_{ventaId}'"));
-        Assert.Equal(0, Db.Escalar($"SELECT COUNT(*) FROM DetalleVentas WHERE VentaId={ventaId} AND SyncStatus<>'synced'"));
-        Assert.Equal(1, Db.Escalar($"SELECT COUNT(*) FROM SyncQueue WHERE EntityId={ventaId} AND SyncStatus='synced'"));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Ventas WHERE Id=@0 AND SyncStatus='synced' AND CloudId=@1", ventaId, $"{negocio}_venta_{ventaId}"));
+        Assert.Equal(0, Db.Escalar("SELECT COUNT(*) FROM DetalleVentas WHERE VentaId=@0 AND SyncStatus<>'synced'", ventaId));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM SyncQueue WHERE EntityId=@0 AND SyncStatus='synced'", ventaId));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM SyncQueue WHERE EntityId=999999 AND SyncStatus='failed' AND LastError='La venta local ya no existe.'"));
         CloudSession.Clear();
     }

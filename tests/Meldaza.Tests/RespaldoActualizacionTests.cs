@@ -104,8 +104,7 @@ INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('H-' || hex(random
 
         Database.BorrarHistorial();
 
-        foreach (string tabla in new[] { "Ventas", "DetalleVentas", "Caja", "HistorialUsuarios" })
-            Assert.Equal(0, Db.Escalar("SELECT COUNT(*) FROM " + tabla));
+        Assert.Equal(0, Db.Escalar("SELECT (SELECT COUNT(*) FROM Ventas) + (SELECT COUNT(*) FROM DetalleVentas) + (SELECT COUNT(*) FROM Caja) + (SELECT COUNT(*) FROM HistorialUsuarios)"));
         Assert.Equal((productos, usuarios), (Db.Escalar("SELECT COUNT(*) FROM Productos"), Db.Escalar("SELECT COUNT(*) FROM Usuarios")));
         Db.Ejecutar("INSERT INTO Ventas (Fecha, Total) VALUES ('2026-01-02 10:00:00', 1)");
         Assert.Equal(1, Db.Escalar("SELECT MAX(Id) FROM Ventas"));

@@ -90,30 +90,28 @@ internal static class Ui
     public static T Campo<T>(object objeto, string nombre) =>
         (T)objeto.GetType().GetField(nombre, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(objeto);
 
-    public static void Invocar(object objeto, string metodo, params object[] argumentos) =>
+    public static object Invocar(object objeto, string metodo, params object[] argumentos) =>
         objeto.GetType().GetMethod(metodo, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(objeto, argumentos);
 }
 
 internal static class Db
 {
-    public static long Escalar(string sql) => Convert.ToInt64(Valor(sql));
+    public static long Escalar(string sql, params object[] valores) => Convert.ToInt64(Ejecutar(sql, valores));
 
-    public static string Texto(string sql) => Convert.ToString(Valor(sql));
+    public static string Texto(string sql, params object[] valores) => Convert.ToString(Ejecutar(sql, valores));
 
-    private static object Valor(string sql)
+    /// <summary>
+    /// Runs every statement of the SQL with the values as its parameters @0, @1, ... and returns the
+    /// first value read.
+    /// </summary>
+    public static object Ejecutar(string sql, params object[] valores)
     {
         using var conn = Database.ObtenerConexion();
         conn.Open();
         using var cmd = new SQLiteCommand(sql, conn);
+        for (int i = 0; i < valores.Length; i++)
+            cmd.Parameters.AddWithValue("@" + i, valores[i]);
         return cmd.ExecuteScalar();
-    }
-
-    public static void Ejecutar(string sql)
-    {
-        using var conn = Database.ObtenerConexion();
-        conn.Open();
-        using var cmd = new SQLiteCommand(sql, conn);
-        cmd.ExecuteNonQuery();
     }
 }
 
