@@ -52,6 +52,7 @@ public class ProductosForm : Form
     {
         DataRow fila = Productos.NewRow();
         Productos.Rows.Add(fila);
+        grid.Focus();
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => ((DataRowView)r.DataBoundItem).Row == fila).Cells["Codigo"];
     }
 
