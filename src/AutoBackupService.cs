@@ -39,10 +39,11 @@ public class AutoBackupService
             if ((DateTime.Now - lastBackup).TotalMinutes < intervalMinutes)
                 return;
 
-            BackupManager.CrearBackup();
-            // CrearBackup catches its own errors, so the two-hour wait restarts even after a
-            // failed copy.
+            // Set before CrearBackup, whose modal dialog lets the timer tick again while it is
+            // open; CrearBackup catches its own errors, so the two-hour wait restarts even after
+            // a failed copy.
             lastBackup = DateTime.Now;
+            BackupManager.CrearBackup();
 
             LimpiarBackupsViejos();
         }

@@ -34,8 +34,8 @@ public sealed class UpdateService
     };
 
     /// <summary>
-    /// One client is shared by the manifest and package requests; the 20-second timeout covers each
-    /// whole request, download included.
+    /// One client is shared by the manifest and package requests; the 20-second timeout covers the
+    /// whole manifest request, and the package request until its headers arrive.
     /// </summary>
     private static readonly HttpClient Http = new()
     {
@@ -123,9 +123,9 @@ public sealed class UpdateService
             extension = ".exe";
 
         string packagePath = Path.Combine(updatesDir, $"POP-Punto-de-Venta-Setup-{manifest.Version}{extension}");
-        // GetAsync reads the whole body before returning, and File.Create overwrites an earlier
-        // download for the same version.
-        using (var response = await Http.GetAsync(downloadUri, cancellationToken))
+        // GetAsync returns once the headers arrive, so the body streams to the file outside the
+        // client timeout, and File.Create overwrites an earlier download for the same version.
+        using (var response = await Http.GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
         {
             response.EnsureSuccessStatusCode();
             using Stream remote = await response.Content.ReadAsStreamAsync(cancellationToken);

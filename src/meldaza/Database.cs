@@ -751,48 +751,43 @@ END;";
 
         private static void InsertarDatosBase(SQLiteConnection conn)
         {
-            // The counts decide whether to seed. These commands are created inline and are not
-            // wrapped in using blocks.
-            long config =
-                Convert.ToInt64(
-                    new SQLiteCommand(
+            // The counts decide whether to seed; every command here is disposed.
+            using var configCount = new SQLiteCommand(
                         "SELECT COUNT(*) FROM Configuracion;",
-                        conn).ExecuteScalar());
+                        conn);
+            long config = Convert.ToInt64(configCount.ExecuteScalar());
 
             // Inserts a settings row only when the table is empty, so values saved later are never
             // overwritten by the defaults. The empty-string printer and the numeric print settings
             // become the initial values.
             if (config == 0)
             {
-                new SQLiteCommand(
+                ExecuteNonQuery(conn,
                     @"
                 INSERT INTO Configuracion
                 (NombreNegocio, Telefono, Direccion, MensajeTicket, Impresora, Papel, Fuente, TamanoFuente, AnchoPapel, MostrarLogo, FacturaGrande)
                 VALUES
                 ('MI NEGOCIO', '000-000-0000', 'Santiago RD', 'Gracias por su compra', '', '80mm', 'Arial', 10, 320, 1, 0);
-                ",
-                    conn).ExecuteNonQuery();
+                ");
             }
 
-            long usuarios =
-                Convert.ToInt64(
-                    new SQLiteCommand(
+            using var usuariosCount = new SQLiteCommand(
                         "SELECT COUNT(*) FROM Usuarios;",
-                        conn).ExecuteScalar());
+                        conn);
+            long usuarios = Convert.ToInt64(usuariosCount.ExecuteScalar());
 
             // Adds the two default accounts only when no user exists at all. Their passwords are
             // stored as given here and are hashed by MigrateUserPasswordHashes later in the same
             // Inicializar.
             if (usuarios == 0)
             {
-                new SQLiteCommand(
+                ExecuteNonQuery(conn,
                     @"
                 INSERT INTO Usuarios (Nombre, Usuario, Password, Rol, Activo)
                 VALUES
                 ('Administrador', 'admin', '1234', 'admin', 1),
                 ('Empleado', 'empleado', '1234', 'empleado', 1);
-                ",
-                    conn).ExecuteNonQuery();
+                ");
             }
         }
 

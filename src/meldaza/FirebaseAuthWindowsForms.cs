@@ -542,7 +542,8 @@ internal sealed class FirebaseAuthService
             }
 
             var seconds = 3600;
-            int.TryParse(expiresIn, out seconds);
+            if (!int.TryParse(expiresIn, out seconds))
+                seconds = 3600;
             // ExpiresAt subtracts a 60-second margin and keeps at least 60 seconds: expiresIn
             // "3600" gives now plus 3540 seconds, and "30" gives now plus 60.
             var session = new FirebaseSession

@@ -3,7 +3,7 @@
  * CloudSession, and writes also check the signed-in profile's role. Each one then loads the
  * business's employees with a Firestore runQuery filtered on negocio_id and works from that list.
  * Creating an employee registers an Auth user and reuses its LocalId as the document id, and
- * updates and activation changes rewrite that same record. Each save writes two documents with one
+ * updates and activation changes update that same record. Each save writes two documents with one
  * id, in empleados and in usuarios, and the records read back also feed a DataTable for display.
  */
 using System;
@@ -103,7 +103,7 @@ internal sealed class FirebaseEmployeeService
     /// <summary>
     /// The checks run in this order: role, input, active license, plan limit, duplicate email, Auth
     /// registration, then the document writes. Any early failure returns Fail before anything is
-    /// created.
+    /// created, and a failed write deletes the new Auth user before its exception goes on.
     /// </summary>
     public async Task<FirebaseEmployeeResult> CreateEmployeeAsync(string email, string password, string nombre, string rol)
     {
@@ -175,7 +175,16 @@ internal sealed class FirebaseEmployeeService
             Origen = "pos"
         };
 
-        await SaveEmployeeDocumentsAsync(employee).ConfigureAwait(true);
+        try
+        {
+            await SaveEmployeeDocumentsAsync(employee).ConfigureAwait(true);
+        }
+        catch
+        {
+            // The new Auth user is deleted again, so a retry can register the same email.
+            await DeleteAuthUserAsync(auth.Session.IdToken).ConfigureAwait(true);
+            throw;
+        }
 
         return FirebaseEmployeeResult.Ok("Empleado creado correctamente. Ya puede iniciar sesion con Firebase.");
     }
@@ -311,6 +320,13 @@ internal sealed class FirebaseEmployeeService
         return await authService.RegisterWithEmailAndPasswordAsync(email, password).ConfigureAwait(true);
     }
 
+    private async Task DeleteAuthUserAsync(string idToken)
+    {
+        string url = settings.AuthBaseUrl + "/accounts:delete?key=" + Uri.EscapeDataString(settings.ApiKey);
+        using StringContent content = new StringContent(JsonSerializer.Serialize(new { idToken }), Encoding.UTF8, "application/json");
+        using HttpResponseMessage response = await Http.PostAsync(url, content).ConfigureAwait(true);
+    }
+
     /// <summary>
     /// Writes the employee to empleados and a matching profile to usuarios, both keyed by
     /// employee.Id. The current user is recorded as creado_por_uid on every save, not only on
@@ -380,7 +396,9 @@ internal sealed class FirebaseEmployeeService
 
     private async Task PatchDocumentAsync(string collection, string documentId, Dictionary<string, object> fields)
     {
-        string url = DocumentUrl(collection, documentId);
+        // The update mask names the fields sent, so fields stored earlier and not sent now, such
+        // as creado_en, stay in the document.
+        string url = DocumentUrl(collection, documentId) + "?" + string.Join("&", fields.Keys.Select(k => "updateMask.fieldPaths=" + Uri.EscapeDataString(k)));
         // Serialises to a body of the form {"fields": {...}}, with each value wrapped in its
         // Firestore type object.
         string body = JsonSerializer.Serialize(new { fields });

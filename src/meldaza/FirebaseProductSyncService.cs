@@ -69,7 +69,7 @@ internal sealed class FirebaseProductSyncService
 
             foreach (var cloudProduct in cloudProducts)
             {
-                var localProduct = FindLocalMatch(cloudProduct, localProducts, matchedLocalIds);
+                var localProduct = FindLocalMatch(cloudProduct, cloudProducts, localProducts, matchedLocalIds);
 
                 if (localProduct == null)
                 {
@@ -590,9 +590,10 @@ WHERE Id=@id;", conn);
     /// <summary>
     /// Tries CloudId first, then barcode, then code, then name, and returns the first unclaimed row
     /// at the highest level that matches. Values are trimmed and upper-cased, so a local barcode "
-    /// 750abc " matches a cloud "750ABC". Local rows with a blank value never match at that level.
+    /// 750abc " matches a cloud "750ABC". Local rows with a blank value never match at that level,
+    /// and below CloudId a row linked to another downloaded document is left for that document.
     /// </summary>
-    private ProductSyncModel? FindLocalMatch(ProductSyncModel cloudProduct, List<ProductSyncModel> localProducts, HashSet<int> matchedLocalIds)
+    private ProductSyncModel? FindLocalMatch(ProductSyncModel cloudProduct, List<ProductSyncModel> cloudProducts, List<ProductSyncModel> localProducts, HashSet<int> matchedLocalIds)
     {
         var byCloudId = localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.CloudId) &&
@@ -604,6 +605,7 @@ WHERE Id=@id;", conn);
 
         var byBarcode = localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.CodigoBarras) &&
+            !cloudProducts.Any(c => string.Equals(c.CloudId, p.CloudId, StringComparison.Ordinal)) &&
             string.Equals(Normalize(p.CodigoBarras), Normalize(cloudProduct.CodigoBarras), StringComparison.Ordinal));
         if (byBarcode != null)
         {
@@ -612,6 +614,7 @@ WHERE Id=@id;", conn);
 
         var byCode = localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.Codigo) &&
+            !cloudProducts.Any(c => string.Equals(c.CloudId, p.CloudId, StringComparison.Ordinal)) &&
             string.Equals(Normalize(p.Codigo), Normalize(cloudProduct.Codigo), StringComparison.Ordinal));
         if (byCode != null)
         {
@@ -620,6 +623,7 @@ WHERE Id=@id;", conn);
 
         return localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.Nombre) &&
+            !cloudProducts.Any(c => string.Equals(c.CloudId, p.CloudId, StringComparison.Ordinal)) &&
             string.Equals(Normalize(p.Nombre), Normalize(cloudProduct.Nombre), StringComparison.Ordinal));
     }
 

@@ -1,8 +1,8 @@
 // Stand-in for Firebase Auth and Cloud Firestore in local runs and tests: a small REST server on
-// 127.0.0.1 that serves only the calls the program makes (email/password sign-in, sign-up and
-// password reset; document get, patch and create; runQuery with one EQUAL field filter). Users and
-// documents live in memory, seeded from seed.json beside it. As a licence server it always
-// refuses: it holds no licencias document and refuses every write there.
+// 127.0.0.1 that serves only the calls the program makes (email/password sign-in, sign-up, account
+// deletion and password reset; document get, patch and create; runQuery with one EQUAL field
+// filter). Users and documents live in memory, seeded from seed.json beside it. As a licence server
+// it always refuses: it holds no licencias document and refuses every write there.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -62,6 +62,13 @@ app.Run(async context =>
                     await AuthError("EMAIL_EXISTS");
                 else
                     await Reply(200, SignedIn(users[email].Uid, email));
+                return;
+            case "delete":
+                string uid = tokens.TryGetValue(body?["idToken"]?.GetValue<string>() ?? "", out var owner) ? owner : "";
+                if (users.FirstOrDefault(u => u.Value.Uid == uid) is { Key: not null } account && users.TryRemove(account.Key, out _))
+                    await Reply(200, new { kind = "identitytoolkit#DeleteAccountResponse" });
+                else
+                    await AuthError("INVALID_ID_TOKEN");
                 return;
             case "sendOobCode":
                 if (users.ContainsKey(email))

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using System.Text.Json;
 using Meldaza;
 
@@ -29,30 +31,32 @@ public class NubeServiciosTests
         string negocio = Nube.Dueno();
         var session = CloudSession.Session!;
         string nuevo = "c-nuevo-" + negocio, local = "c-local-" + negocio;
+        Nube.Escribir(session, "productos/c-a-" + negocio, Producto(negocio, "S-A", 20, true, "2026-01-01T00:00:00.000Z"));
         Nube.Escribir(session, "productos/" + nuevo, Producto(negocio, "S-NUEVO", 10, true, "2026-01-01T00:00:00.000Z"));
         Nube.Escribir(session, "productos/c-inactivo-" + negocio, Producto(negocio, "S-INACT", 10, false, "2026-01-01T00:00:00.000Z"));
         Nube.Escribir(session, "productos/c-vincular-" + negocio, Producto(negocio, "S-VINC", 30, true, "2026-01-01T00:00:00.000Z"));
         Nube.Escribir(session, "productos/" + local, Producto(negocio, "S-LOCAL", 40, true, "2025-01-01T00:00:00.000Z"));
         Db.Ejecutar(@"DELETE FROM Productos;
 INSERT INTO Productos (Codigo, Nombre, Precio, Stock, UpdatedAt) VALUES (' s-vinc ', 'Local vinc', 31, 1, '2025-01-01T00:00:00.000Z');
-INSERT INTO Productos (Codigo, Nombre, Precio, Stock, UpdatedAt, CloudId) VALUES ('S-LOCAL', 'Local gana', 45, 2, '2026-06-01T00:00:00.000Z', @0);
+INSERT INTO Productos (Codigo, Nombre, Precio, Stock, UpdatedAt, CloudId) VALUES ('S-LOCAL', 'Nube S-A', 45, 2, '2026-06-01T00:00:00.000Z', @0);
 INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SOLO', 'Solo local', 50, 3);", local);
         var servicio = new FirebaseProductSyncService(Nube.Ajustes());
 
         var r = await servicio.SynchronizeAsync();
 
         Assert.True(r.Success, r.Message);
-        Assert.Equal((4, 1, 1, 1, 1, 1, 1, 0), (r.CloudDownloaded, r.LocalInserted, r.LocalUpdated, r.Linked, r.CloudCreated, r.CloudUpdated, r.Skipped, r.Errors));
+        Assert.Equal((5, 2, 1, 1, 1, 1, 1, 0), (r.CloudDownloaded, r.LocalInserted, r.LocalUpdated, r.Linked, r.CloudCreated, r.CloudUpdated, r.Skipped, r.Errors));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-NUEVO' AND CloudId=@0 AND Precio=10 AND SyncStatus='synced'", nuevo));
         Assert.Equal(0, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-INACT'"));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-VINC' AND Precio=30 AND CloudId=@0", "c-vincular-" + negocio));
         Assert.Equal("45", Texto(Nube.Leer("productos/" + local), "precio"));
+        Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-A' AND CloudId=@0", "c-a-" + negocio));
         Assert.Equal(1, Db.Escalar("SELECT COUNT(*) FROM Productos WHERE Codigo='S-SOLO' AND LENGTH(CloudId) > 0"));
 
         Db.Ejecutar("INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SUBIR', 'Para subir', 5, 1)");
         var subida = await servicio.UploadLocalProductsToFirestoreAsync();
         Assert.True(subida.Success, subida.Message);
-        Assert.Equal((1, 4), (subida.CloudCreated, subida.CloudUpdated));
+        Assert.Equal((1, 5), (subida.CloudCreated, subida.CloudUpdated));
 
         int id = (int)Db.Escalar("SELECT Id FROM Productos WHERE Codigo='S-NUEVO'");
         Assert.True((await servicio.UpdateStockInFirestoreAsync(id, 2)).Success);
@@ -104,7 +108,29 @@ INSERT INTO Productos (Codigo, Nombre, Precio, Stock) VALUES ('S-SOLO', 'Solo lo
         var fila = (await servicio.BuildEmployeesTableAsync("maria")).Rows.Cast<System.Data.DataRow>().Single();
         Assert.Equal(("Ana Maria", "inventario", "Inactivo"), (fila["Nombre"], fila["Rol"], fila["Estado"]));
         Assert.Equal("false", Texto(Nube.Leer("usuarios/" + ana.LocalId), "activo"));
+        Assert.All(new[] { "empleados/", "usuarios/" }, c => Assert.True(Nube.Leer(c + ana.LocalId).TryGetProperty("creado_en", out _)));
         Assert.Equal("Ese email ya esta registrado como empleado de este negocio.", (await servicio.CreateEmployeeAsync(email, "clave123", "Ana", "cajero")).Message);
+
+        // A document write that fails leaves no Auth account behind, so the same email can be created again.
+        string firestore = Environment.GetEnvironmentVariable("POP_FIREBASE_FIRESTORE_BASE_URL")!;
+        using var caida = new HttpListener { Prefixes = { "http://127.0.0.1:9396/" } };
+        caida.Start();
+        _ = Task.Run(() =>
+        {
+            while (caida.IsListening)
+            {
+                var contexto = caida.GetContext();
+                contexto.Response.StatusCode = contexto.Request.HttpMethod == "POST" ? 200 : 503;
+                contexto.Response.Close(Encoding.UTF8.GetBytes(contexto.Request.HttpMethod == "POST" ? "[]" : ""), false);
+            }
+        });
+        Environment.SetEnvironmentVariable("POP_FIREBASE_FIRESTORE_BASE_URL", "http://127.0.0.1:9396");
+        var sinFirestore = new FirebaseEmployeeService(Nube.Ajustes());
+        Environment.SetEnvironmentVariable("POP_FIREBASE_FIRESTORE_BASE_URL", firestore);
+        var fallo = await Assert.ThrowsAsync<InvalidOperationException>(() => sinFirestore.CreateEmployeeAsync("eva-" + email, "clave123", "Eva", "cajero"));
+        Assert.Equal("Firestore rechazo la solicitud. Codigo HTTP: 503", fallo.Message);
+        Assert.True((await servicio.CreateEmployeeAsync("eva-" + email, "clave123", "Eva", "cajero")).Success);
+        caida.Stop();
 
         Assert.True((await servicio.SendPasswordResetAsync(email)).Success);
         Assert.Contains("EMAIL_NOT_FOUND", (await servicio.SendPasswordResetAsync("nadie@pop.local")).Message);

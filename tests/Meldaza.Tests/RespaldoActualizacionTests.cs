@@ -23,6 +23,25 @@ public class RespaldoActualizacionTests
     });
 
     [Fact]
+    public void RespaldoAutomaticoUnaVezAunqueSuAvisoSigaAbierto() => Ui.EnHilo(() =>
+    {
+        var servicio = new AutoBackupService();
+        // Windows delivers the timer's ticks inside the success dialog's modal loop; Mono holds
+        // them back, so a second timer ticks in their place.
+        using var tick = new System.Windows.Forms.Timer { Interval = 10 };
+        tick.Tick += (s, e) => Ui.Invocar(servicio, "EjecutarBackupSiEsNecesario");
+        var mensajes = Ui.Mensajes(() =>
+        {
+            servicio.Iniciar();
+            Ui.Campo<System.Windows.Forms.Timer>(servicio, "timer").Interval = 10;
+            tick.Start();
+        }, hasta: m => m.Count > 0);
+        tick.Stop();
+        Ui.Campo<System.Windows.Forms.Timer>(servicio, "timer").Stop();
+        Assert.Equal(new[] { "Respaldo creado correctamente" }, mensajes);
+    });
+
+    [Fact]
     public void RespaldoAntesDeActualizarGuardaBaseConfiguracionEInformacion()
     {
         string carpeta = BackupManager.CrearBackupPreActualizacionSilencioso();
