@@ -541,8 +541,7 @@ internal sealed class FirebaseAuthService
                 return FirebaseAuthResult.Fail("Firebase respondio sin token valido.");
             }
 
-            var seconds = 3600;
-            if (!int.TryParse(expiresIn, out seconds))
+            if (!int.TryParse(expiresIn, out var seconds))
                 seconds = 3600;
             // ExpiresAt subtracts a 60-second margin and keeps at least 60 seconds: expiresIn
             // "3600" gives now plus 3540 seconds, and "30" gives now plus 60.

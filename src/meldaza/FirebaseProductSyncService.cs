@@ -66,10 +66,11 @@ internal sealed class FirebaseProductSyncService
             // Holds the local Ids already paired, so one local row can never absorb two cloud
             // documents. The second pass also uses it to find the rows that were never paired.
             var matchedLocalIds = new HashSet<int>();
+            var cloudIds = new HashSet<string>(cloudProducts.Select(c => c.CloudId), StringComparer.Ordinal);
 
             foreach (var cloudProduct in cloudProducts)
             {
-                var localProduct = FindLocalMatch(cloudProduct, cloudProducts, localProducts, matchedLocalIds);
+                var localProduct = FindLocalMatch(cloudProduct, cloudIds, localProducts, matchedLocalIds);
 
                 if (localProduct == null)
                 {
@@ -593,7 +594,7 @@ WHERE Id=@id;", conn);
     /// 750abc " matches a cloud "750ABC". Local rows with a blank value never match at that level,
     /// and below CloudId a row linked to another downloaded document is left for that document.
     /// </summary>
-    private ProductSyncModel? FindLocalMatch(ProductSyncModel cloudProduct, List<ProductSyncModel> cloudProducts, List<ProductSyncModel> localProducts, HashSet<int> matchedLocalIds)
+    private ProductSyncModel? FindLocalMatch(ProductSyncModel cloudProduct, HashSet<string> cloudIds, List<ProductSyncModel> localProducts, HashSet<int> matchedLocalIds)
     {
         var byCloudId = localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.CloudId) &&
@@ -605,7 +606,7 @@ WHERE Id=@id;", conn);
 
         var byBarcode = localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.CodigoBarras) &&
-            !cloudProducts.Any(c => string.Equals(c.CloudId, p.CloudId, StringComparison.Ordinal)) &&
+            !cloudIds.Contains(p.CloudId) &&
             string.Equals(Normalize(p.CodigoBarras), Normalize(cloudProduct.CodigoBarras), StringComparison.Ordinal));
         if (byBarcode != null)
         {
@@ -614,7 +615,7 @@ WHERE Id=@id;", conn);
 
         var byCode = localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.Codigo) &&
-            !cloudProducts.Any(c => string.Equals(c.CloudId, p.CloudId, StringComparison.Ordinal)) &&
+            !cloudIds.Contains(p.CloudId) &&
             string.Equals(Normalize(p.Codigo), Normalize(cloudProduct.Codigo), StringComparison.Ordinal));
         if (byCode != null)
         {
@@ -623,7 +624,7 @@ WHERE Id=@id;", conn);
 
         return localProducts.FirstOrDefault(p => !matchedLocalIds.Contains(p.LocalId) &&
             !string.IsNullOrWhiteSpace(p.Nombre) &&
-            !cloudProducts.Any(c => string.Equals(c.CloudId, p.CloudId, StringComparison.Ordinal)) &&
+            !cloudIds.Contains(p.CloudId) &&
             string.Equals(Normalize(p.Nombre), Normalize(cloudProduct.Nombre), StringComparison.Ordinal));
     }
 
