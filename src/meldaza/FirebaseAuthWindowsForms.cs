@@ -275,8 +275,7 @@ internal sealed class FirebaseSettings
             yield return Path.Combine(AppContext.BaseDirectory, Path.GetFileNameWithoutExtension(entryPath) + ".dll.config");
         }
 
-        var baseExe = Path.Combine(AppContext.BaseDirectory, AppDomain.CurrentDomain.FriendlyName + ".config");
-        yield return baseExe;
+        yield return Path.Combine(AppContext.BaseDirectory, AppDomain.CurrentDomain.FriendlyName + ".config");
     }
 }
 

@@ -93,8 +93,7 @@ internal sealed class FirebaseEmployeeService
                 continue;
             }
 
-            FirebaseEmployeeRecord record = ReadEmployee(doc, fields);
-            employees.Add(record);
+            employees.Add(ReadEmployee(doc, fields));
         }
 
         return employees;
@@ -425,15 +424,13 @@ internal sealed class FirebaseEmployeeService
             throw new InvalidOperationException("No hay token Firebase activo.");
         }
 
-        HttpRequestMessage request = new HttpRequestMessage(method, url)
+        return new HttpRequestMessage(method, url)
         {
             Headers =
             {
                 Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", CloudSession.Session.IdToken)
             }
         };
-
-        return request;
     }
 
     private string DocumentsBaseUrl()

@@ -701,7 +701,7 @@ WHERE Id=@id;", conn);
             updatedAt = ReadFieldDate(fields, "actualizado_en");
         }
 
-        var product = new ProductSyncModel
+        return new ProductSyncModel
         {
             CloudId = ExtractDocumentId(name),
             NegocioId = ReadFieldString(fields, "negocio_id"),
@@ -715,8 +715,6 @@ WHERE Id=@id;", conn);
             Activo = ReadFieldBool(fields, "activo", true),
             UpdatedAtUtc = updatedAt
         };
-
-        return product;
     }
 
     /// <summary>

@@ -400,12 +400,11 @@ WHERE Id=@id;", cn);
 
     private HttpRequestMessage CreateJsonRequest(HttpMethod method, string url, string payload)
     {
-        var request = new HttpRequestMessage(method, url)
+        return new HttpRequestMessage(method, url)
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", CloudSession.Session!.IdToken) },
             Content = new StringContent(payload, Encoding.UTF8, "application/json")
         };
-        return request;
     }
 
     private string FirestoreDocumentsUrl()
